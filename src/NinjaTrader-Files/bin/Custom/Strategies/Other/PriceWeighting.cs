@@ -9,7 +9,6 @@ using NinjaTrader.Cbi;
 using NinjaTrader.Data;
 using NinjaTrader.Gui.Tools;
 using NinjaTrader.NinjaScript;
-using NinjaTrader.NinjaScript.StrategyAddOns;
 using NinjaTrader.NinjaScript.DrawingTools;
 using System.Xml.Serialization;
 
