@@ -260,7 +260,7 @@ private bool isAccountObscured = true;  // Collapsed by default
 public PriceWeighting()
 {
 }
-private void UpdateRiskInputColor()
+private void ApplyDailyLossRiskLimit()
 {
 double buyingPower = base.Account.Get(AccountItem.BuyingPower, Currency.UsDollar);
 double lossLimit = buyingPower * (DailyLossPercent / 100.0) + base.Account.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar);
