@@ -2087,3 +2087,15 @@ namespace NinjaTrader.NinjaScript.Indicators {
         }
     }
 }
+
+#region NinjaScript generated code. Neither change nor remove.
+
+namespace NinjaTrader.NinjaScript.Strategies {
+    public partial class Strategy {
+        public Indicators.PositionTool PositionTool(int fixedContracts, bool showPointsDistance, bool showTicksDistance, Indicators.TextSide textDisplaySide, bool showTradeLine, bool showTpMidline) {
+            return CacheIndicator<Indicators.PositionTool>(new Indicators.PositionTool() { FixedContracts = fixedContracts, ShowPointsDistance = showPointsDistance, ShowTicksDistance = showTicksDistance, TextDisplaySide = textDisplaySide, ShowTradeLine = showTradeLine, ShowTpMidline = showTpMidline });
+        }
+    }
+}
+
+#endregion
