@@ -639,7 +639,7 @@ namespace NinjaTrader.NinjaScript.Indicators {
                             // No fixed contracts set, calculate from risk
                             double stopDistance = Math.Abs(slPrice - entryPrice);
                             double pointValue = Instrument.MasterInstrument.PointValue;
-                            fixedContractCount = (int)((AccountSize * (RiskPercent / 100)) / (stopDistance * pointValue));
+                            fixedContractCount = (int)CalculateContractsFromRisk(AccountSize, RiskPercent, stopDistance);
                             
                             // Adjust SL based on fixed contracts
                             double totalRisk = AccountSize * (RiskPercent / 100);
@@ -860,12 +860,12 @@ namespace NinjaTrader.NinjaScript.Indicators {
                     newEndTime = slState.EndTime;
                 }
 
-                // Update the visual state
-                UpdateDrawings(newStartTime, newEndTime, slPrices.Entry, slPrices.Price, tpPrices.Entry, tpPrices.Price, isBuySetup);
-
                 // Update tracking state
                 slState.StartTime = newStartTime;
                 slState.EndTime = newEndTime;
+
+                // Update the visual state
+                UpdateDrawings(newStartTime, newEndTime, slPrices.Entry, slPrices.Price, tpPrices.Entry, tpPrices.Price, isBuySetup);
                 
                 // Update price points based on setup type
                 if (isBuySetup) {
@@ -1146,12 +1146,6 @@ namespace NinjaTrader.NinjaScript.Indicators {
                     Draw.Rectangle(this, GetPrefixedId(TP_RECT_ID), false, startTime, startPrice, endTime, tpPrice, TakeProfitColor, TakeProfitColor, 20);
 
                     }
-
-                    // Update TP midline if enabled
-                    if (ShowTpMidline) {
-                        double midlinePrice = startPrice + (tpPrice - startPrice) / 2;
-                        Draw.Line(this, GetPrefixedId(TP_MIDLINE_ID), false, startTime, midlinePrice, endTime, midlinePrice, TakeProfitColor, DashStyleHelper.Dash, 1);
-                    }
                     
                     // Save current values for future calculations
                     lastStartPrice = startPrice;
@@ -1259,23 +1253,36 @@ namespace NinjaTrader.NinjaScript.Indicators {
                     tpRect = Draw.Rectangle(this, GetPrefixedId(TP_RECT_ID), false, startTime, startPrice, endTime, tpPrice, TakeProfitColor, TakeProfitColor, 20);
                 }
 
+                // Update TP midline if enabled
+                if (ShowTpMidline) {
+                    double midlinePrice = startPrice + (tpPrice - startPrice) / 2;
+                    Draw.Line(this, GetPrefixedId(TP_MIDLINE_ID), false, startTime, midlinePrice, endTime, midlinePrice, TakeProfitColor, DashStyleHelper.Dash, 1);
+                }
+
                 // Keep the rectangles unlocked
                 if (slRect != null)
                     slRect.IsLocked = false;
                 if (tpRect != null)
                     tpRect.IsLocked = false;
-                // Update text objects
-                UpdateTextObjects(endTime, startPrice, slPrice, tpPrice, isBuySetup);
-
                 // Update state
                 slState.StartTime = startTime;
                 slState.EndTime = endTime;
-                slState.StartPrice = startPrice;
-                slState.EndPrice = slPrice;
                 tpState.StartTime = startTime;
                 tpState.EndTime = endTime;
-                tpState.StartPrice = startPrice;
-                tpState.EndPrice = tpPrice;
+                if (isBuySetup) {
+                    slState.StartPrice = startPrice;
+                    slState.EndPrice = slPrice;
+                    tpState.StartPrice = tpPrice;
+                    tpState.EndPrice = startPrice;
+                } else {
+                    slState.StartPrice = slPrice;
+                    slState.EndPrice = startPrice;
+                    tpState.StartPrice = startPrice;
+                    tpState.EndPrice = tpPrice;
+                }
+
+                // Update text objects
+                UpdateTextObjects(endTime, startPrice, slPrice, tpPrice, isBuySetup);
                 ResetTradeLineState();
             }
             catch (Exception ex) {
