@@ -741,12 +741,12 @@ namespace NinjaTrader.NinjaScript.Strategies
                     }
                     UpdateRiskDisplay();
                 }
-                else
+                else if (!textBox.IsFocused)
                 {
                     textBox.Text = GetPropertyValue(propertyName).ToString();
                 }
             }
-            else
+            else if (!textBox.IsFocused)
             {
                 textBox.Text = GetPropertyValue(propertyName).ToString();
             }

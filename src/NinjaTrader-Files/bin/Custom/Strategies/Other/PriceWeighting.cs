@@ -199,6 +199,13 @@ namespace NinjaTrader.NinjaScript.Strategies
 				}				
 			}
 			
+			double currentPL = Account.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar);
+			if (Math.Abs(currentPL - lastRealizedPL) > 0.01)
+			{
+				lastRealizedPL = currentPL;
+				ValidateRiskPercent();
+			}
+
 			// Existing strategy market data handling
 			if (!hasActivePosition || slDistance == 0)
 				return;
@@ -208,13 +215,6 @@ namespace NinjaTrader.NinjaScript.Strategies
 		        if (marketDataUpdate.MarketDataType == MarketDataType.Last)
 		        {
 		            UpdateTPCheckboxStates();
-		        }
-
-		        double currentPL = Account.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar);
-		        if (Math.Abs(currentPL - lastRealizedPL) > 0.01)
-		        {
-		            lastRealizedPL = currentPL;
-		            ValidateRiskPercent();
 		        }
 
 				if (isTrailing)
