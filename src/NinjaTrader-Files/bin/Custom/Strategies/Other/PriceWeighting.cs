@@ -303,7 +303,6 @@ namespace NinjaTrader.NinjaScript.Strategies
 			RemoveDrawObject(TARGET_LOSS_TEXT);
 			RemoveDrawObject(TARGET_BE_TEXT);
 			RemoveDrawObject(TARGET_DD_TEXT);
-			RemoveDrawObject(END_TIME_LINE); 
 		}
 
 		private void ResetState()
@@ -620,7 +619,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 		            #region TP2 Update
 		            if (tp2EnabledCheckbox.IsChecked == true && 
 		                TP2RR > 0 && 
-		                Position.Quantity > TP1Contracts)
+		                Position.Quantity > (tp1Hit ? 0 : TP1Contracts))
 		            {
 		                double rrDistance = slDistance * TP2RR;
 		                tp2Price = isLong ? entryPrice + rrDistance : entryPrice - rrDistance;
