@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Linq;
 using System.Xml.Serialization;
 using System.ComponentModel.DataAnnotations;
@@ -545,9 +546,9 @@ private void UpdateButtonVisibility()
             Draw.TextFixed(this, "Message", message, TextPosition.BottomRight, 
                 Brushes.Red, textFont, Brushes.Transparent, Brushes.Transparent, 80);
             
-            ChartControl.Dispatcher.InvokeAsync(() =>
+            ChartControl.Dispatcher.InvokeAsync(async () =>
             {
-                Thread.Sleep(2000);
+                await Task.Delay(2000);
                 RemoveDrawObject("Message");
             });
         }
