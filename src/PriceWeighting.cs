@@ -263,6 +263,8 @@ namespace NinjaTrader.NinjaScript.Strategies
         private double tp1Price;  // Store calculated TP prices
         private double tp2Price;
         private bool tp1Hit;       // Track if TP1 has been hit
+        private bool tp1Enabled;   // TP checkbox states, readable off the UI thread
+        private bool tp2Enabled;
         private bool isSelectingPrice;
         private Button ptRRSelectButton;
         private Cursor originalCursor;

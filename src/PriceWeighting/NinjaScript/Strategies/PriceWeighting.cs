@@ -287,12 +287,14 @@ namespace NinjaTrader.NinjaScript.Strategies
                 VerticalAlignment = VerticalAlignment.Center
             };
             tp1EnabledCheckbox.Checked += (s, e) => {
+                tp1Enabled = true;
                 if (hasActivePosition)
                 {
                     UpdateTPLines();
                 }
             };
             tp1EnabledCheckbox.Unchecked += (s, e) => {
+                tp1Enabled = false;
                 RemoveDrawObject(TP1_LINE_ID);
                 RemoveDrawObject(TP1_TEXT_ID);
             };
@@ -372,12 +374,14 @@ namespace NinjaTrader.NinjaScript.Strategies
                 VerticalAlignment = VerticalAlignment.Center
             };
             tp2EnabledCheckbox.Checked += (s, e) => {
+                tp2Enabled = true;
                 if (hasActivePosition && Position.Quantity > TP1Contracts)
                 {
                     UpdateTPLines();
                 }
             };
             tp2EnabledCheckbox.Unchecked += (s, e) => {
+                tp2Enabled = false;
                 RemoveDrawObject(TP2_LINE_ID);
                 RemoveDrawObject(TP2_TEXT_ID);
             };

@@ -240,37 +240,37 @@ namespace NinjaTrader.NinjaScript.Strategies
 				{
 					double currentPrice = marketDataUpdate.Price;
 					
-					ChartControl.Dispatcher.InvokeAsync(() =>
-				    {
-						if (tp1EnabledCheckbox.IsChecked == true && !tp1Hit && tp1Price != 0)
+					if (tp1Enabled && !tp1Hit && tp1Price != 0)
+					{
+						if ((isLong && currentPrice >= tp1Price) ||
+							(!isLong && currentPrice <= tp1Price))
 						{
-							if ((isLong && currentPrice >= tp1Price) ||
-								(!isLong && currentPrice <= tp1Price))
-							{
-								tp1Hit = true;
-								tp1EnabledCheckbox.IsChecked = false;
-								RemoveDrawObject(TP1_LINE_ID);
-								RemoveDrawObject(TP1_TEXT_ID);
+							tp1Hit = true;
+							ChartControl.Dispatcher.InvokeAsync(() => tp1EnabledCheckbox.IsChecked = false);
+							RemoveDrawObject(TP1_LINE_ID);
+							RemoveDrawObject(TP1_TEXT_ID);
 
-								if (isLong)
-									ExitLong(TP1Contracts);
-								else
-									ExitShort(TP1Contracts);
-							}
+							if (isLong)
+								ExitLong(TP1Contracts);
+							else
+								ExitShort(TP1Contracts);
 						}
-						
-						if (tp2EnabledCheckbox.IsChecked == true && tp2Price != 0 && Position.Quantity > 0)
+					}
+					
+					if (tp2Enabled && tp2Price != 0 && Position.Quantity > 0)
+					{
+						if ((isLong && currentPrice >= tp2Price) ||
+							(!isLong && currentPrice <= tp2Price))
 						{
-							if ((isLong && currentPrice >= tp2Price) ||
-								(!isLong && currentPrice <= tp2Price))
-							{
-								if (isLong)
-									ExitLong();
-								else
-									ExitShort();
-							}
+							tp2Enabled = false;
+							ChartControl.Dispatcher.InvokeAsync(() => tp2EnabledCheckbox.IsChecked = false);
+
+							if (isLong)
+								ExitLong();
+							else
+								ExitShort();
 						}
-				    });
+					}
 				}				
 		    }
 		    catch (Exception ex)
