@@ -119,9 +119,9 @@ namespace NinjaTrader.NinjaScript.Strategies
 					CreatePositionPTDisplay();
 				}
 
-				if (tp1Hit && tp2EnabledCheckbox.IsChecked == true && Position.Quantity <= 0)
+				if (tp1Hit && tp2Enabled && Position.Quantity <= 0)
 				{
-					tp2EnabledCheckbox.IsChecked = false;
+					ChartControl.Dispatcher.InvokeAsync(() => tp2EnabledCheckbox.IsChecked = false);
 					RemoveDrawObject(TP2_LINE_ID);
 					RemoveDrawObject(TP2_TEXT_ID);
 				}
