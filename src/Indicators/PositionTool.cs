@@ -1158,11 +1158,11 @@ namespace NinjaTrader.NinjaScript.Indicators {
                     tpPrice = lastTpPrice;
 
                     // Calculate distance for text display
-                    double ewseSL = Math.Abs(startPrice - slPrice);
-                    double eweTP = Math.Abs(startPrice - tpPrice);
+                    double slDistance = Math.Abs(startPrice - slPrice);
+                    double tpDistance = Math.Abs(startPrice - tpPrice);
                     
-                    int ewseSLTicks = (int)(ewseSL / TickSize);
-                    int eweTPTicks = (int)(eweTP / TickSize);
+                    int slTicks = (int)(slDistance / TickSize);
+                    int tpTicks = (int)(tpDistance / TickSize);
 
                     // Calculate contracts based on either fixed value or risk
                     double contracts;
@@ -1174,55 +1174,55 @@ namespace NinjaTrader.NinjaScript.Indicators {
                         contracts = CalculateContractsFromRisk(
                             AccountSize, 
                             RiskPercent, 
-                            ewseSL
+                            slDistance
                         );
                     }
                     double pointValue = Instrument.MasterInstrument.PointValue;
-                    double ewseSLAmount = contracts * ewseSL * pointValue;
-                    double ewseTPAmount = contracts * eweTP * pointValue;
-                    double ewseSLPercent = (ewseSLAmount / AccountSize) * 100;
-                    double ewseTPPercent = (ewseTPAmount / AccountSize) * 100;
+                    double slAmount = contracts * slDistance * pointValue;
+                    double tpAmount = contracts * tpDistance * pointValue;
+                    double slPercent = (slAmount / AccountSize) * 100;
+                    double tpPercent = (tpAmount / AccountSize) * 100;
                     
                     // Get distance text based on settings
-                    StringBuilder ewseSLDistText = new StringBuilder();
-                    StringBuilder eweTPDistText = new StringBuilder();
+                    StringBuilder slText = new StringBuilder();
+                    StringBuilder tpText = new StringBuilder();
                     
                     if (ShowPointsDistance) {
-                        ewseSLDistText.Append(String.Format("{0:F2} points", ewseSL));
-                        eweTPDistText.Append(String.Format("{0:F2} points", eweTP));
+                        slText.Append(String.Format("{0:F2} points", slDistance));
+                        tpText.Append(String.Format("{0:F2} points", tpDistance));
                     }
                     if (ShowTicksDistance) {
-                        if (ewseSLDistText.Length > 0) {
-                            ewseSLDistText.Append("; ");
-                            eweTPDistText.Append("; ");
+                        if (slText.Length > 0) {
+                            slText.Append("; ");
+                            tpText.Append("; ");
                         }
-                        ewseSLDistText.Append(String.Format("{0} ticks", ewseSLTicks));
-                        eweTPDistText.Append(String.Format("{0} ticks", eweTPTicks));
+                        slText.Append(String.Format("{0} ticks", slTicks));
+                        tpText.Append(String.Format("{0} ticks", tpTicks));
                     }
-                    if (ewseSLDistText.Length > 0) {
-                        ewseSLDistText.Append("; ");
-                        eweTPDistText.Append("; ");
+                    if (slText.Length > 0) {
+                        slText.Append("; ");
+                        tpText.Append("; ");
                     }
                     
-                    ewseSLDistText.Append(ShowValuesAsAmount ? 
-                        String.Format("${0:F2} loss", ewseSLAmount) : 
-                        String.Format("{0:F1}% loss", ewseSLPercent));
-                    eweTPDistText.Append(ShowValuesAsAmount ? 
-                        String.Format("${0:F2} gain", ewseTPAmount) : 
-                        String.Format("{0:F1}% gain", ewseTPPercent));
+                    slText.Append(ShowValuesAsAmount ? 
+                        String.Format("${0:F2} loss", slAmount) : 
+                        String.Format("{0:F1}% loss", slPercent));
+                    tpText.Append(ShowValuesAsAmount ? 
+                        String.Format("${0:F2} gain", tpAmount) : 
+                        String.Format("{0:F1}% gain", tpPercent));
 
                     // Calculate risk reward ratio and add it to the text
-                    double riskReward = Math.Round(eweTP / ewseSL, 2);
+                    double riskReward = Math.Round(tpDistance / slDistance, 2);
                     string riskText = FixedContracts > 0 ? 
                         String.Format("{0} contracts\nRisk-Reward: {1:F1}", FixedContracts, riskReward) :
                         String.Format("{0:F1}% risk; {1:F0} contracts\nRisk-Reward: {2:F1}", 
                         RiskPercent, contracts, riskReward);
 
                     // Calculate text width needed
-                    double ewseSLWidth = MeasureTextWidth(ewseSLDistText.ToString());
-                    double eweTPWidth = MeasureTextWidth(eweTPDistText.ToString());
+                    double slTextWidth = MeasureTextWidth(slText.ToString());
+                    double tpTextWidth = MeasureTextWidth(tpText.ToString());
                     double riskTextWidth = MeasureTextWidth(riskText);
-                    double maxWidth = Math.Max(Math.Max(ewseSLWidth, eweTPWidth), riskTextWidth);
+                    double maxWidth = Math.Max(Math.Max(slTextWidth, tpTextWidth), riskTextWidth);
 
                     // Add 20% margin
                     double pixelWidth = maxWidth * 1.2;
