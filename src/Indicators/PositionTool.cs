@@ -200,7 +200,7 @@ namespace NinjaTrader.NinjaScript.Indicators {
                         try {
                             // Store the loaded values
                             lastSlPrice = Convert.ToDouble(state["lastSlPrice"]);
-                            lastTpPrice = Convert.ToDouble(state["lastTpPrice"]); ;
+                            lastTpPrice = Convert.ToDouble(state["lastTpPrice"]);
                             lastStartPrice = Convert.ToDouble(state["lastStartPrice"]);
                             isBuySetup = Convert.ToBoolean(state["isBuySetup"]);
                             
@@ -1047,7 +1047,7 @@ namespace NinjaTrader.NinjaScript.Indicators {
                 // Check current bar for hits
                 if (!slHit && !tpHit && currentBarTime <= endTime) {
                     // Never use Close for the current bar, only Ask for real-time updates
-                    double currentAsk =GetCurrentAsk()  - TickSize; ;
+                    double currentAsk = GetCurrentAsk() - TickSize;
                     
                     bool slHitCurrent = isBuySetup ? Low[0] <= slPrice : High[0] >= slPrice;
                     bool tpHitCurrent = isBuySetup ? High[0] >= tpPrice : Low[0] <= tpPrice;
