@@ -426,12 +426,12 @@ namespace NinjaTrader.NinjaScript.Strategies
                 {
                     // Create position tool with proper parameters in correct order
                     ptool = PositionTool(
-                        0,                  // startX
-                        true,               // displayTicksDistance
-                        true,               // displayRR
-                        TextSide.Right,     // textSide
-                        true,               // showAlerts
-                        true                // useMarkers
+                        0,                  // fixedContracts
+                        true,               // showPointsDistance
+                        true,               // showTicksDistance
+                        TextSide.Right,     // textDisplaySide
+                        true,               // showTradeLine
+                        true                // showTpMidline
                     );
 
                     if (ptool != null)
