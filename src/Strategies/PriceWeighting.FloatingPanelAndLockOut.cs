@@ -345,8 +345,8 @@ if (isChecked != null && (isChecked == true && !tp1Hit))
 isChecked = tp2EnabledCheckbox.IsChecked;
 if (isChecked != null && (isChecked == true))
 {
-int id = Position.Quantity - Contracts - TP1Contracts;
-if (id > 0)
+int remainingAfterTP1 = Position.Quantity - Contracts - TP1Contracts;
+if (remainingAfterTP1 > 0)
 {
 UpdateTPLines();
 }
@@ -370,16 +370,16 @@ ExitShort(Contracts);
 private void OnPositionIncrementButtonClick(object sender, RoutedEventArgs e)
 {
 if (Position.MarketPosition == MarketPosition.Flat) return;
-int id = Position.Quantity;
-if (id + Contracts > EntriesPerDirection) return;
-slDistance *= (double)id / (double)(id + Contracts);
+int quantity = Position.Quantity;
+if (quantity + Contracts > EntriesPerDirection) return;
+slDistance *= (double)quantity / (double)(quantity + Contracts);
 if (Position.MarketPosition == MarketPosition.Long)
 {
-EnterLong(Contracts, "Entry+" + id);
+EnterLong(Contracts, "Entry+" + quantity);
 }
 else if (Position.MarketPosition == MarketPosition.Short)
 {
-EnterShort(Contracts, "Entry+" + id);
+EnterShort(Contracts, "Entry+" + quantity);
 }
 }
 private void DrawEndTimeLine()

@@ -780,10 +780,10 @@ namespace NinjaTrader.NinjaScript.Strategies
                 if (EquityTarget > 0)
                 {
                     double equityTargetAmount = EquityTarget - accountSize;
-                    double targetPnl = (equityTargetAmount - currentPnl) / contractMultiplier;
+                    double equityPriceChange = (equityTargetAmount - currentPnl) / contractMultiplier;
                     equityTargetPrice = isLong 
-                        ? currentPrice + targetPnl 
-                        : currentPrice - targetPnl;
+                        ? currentPrice + equityPriceChange 
+                        : currentPrice - equityPriceChange;
                     isAboveEquityTarget = totalPnl >= (EquityTarget - accountSize);
                     Draw.HorizontalLine(this, TARGET_EQUITY_LINE, equityTargetPrice,
                         EquityTargetColor, DashStyleHelper.Dash, 2);

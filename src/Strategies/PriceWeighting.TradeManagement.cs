@@ -456,21 +456,21 @@ namespace NinjaTrader.NinjaScript.Strategies
 					}
 
 					// Update BE label
-					double pointValue = Math.Abs(linePrice - currentPrice);
-					string newBEText = $"Move SL to BE | {pointValue:0.00} points";
-					double BEtextOffset = isLong ? 
+					double pointDistance = Math.Abs(linePrice - currentPrice);
+					string newBEText = $"Move SL to BE | {pointDistance:0.00} points";
+					double beTextOffset = isLong ? 
 						linePrice + TickSize * 2 : 
 						linePrice - TickSize * 2;
 
 					var beText = DrawObjects[BE_TEXT_ID] as Text;
 					if (beText == null)
 					{
-						Draw.Text(this, BE_TEXT_ID, newBEText, 2, BEtextOffset);
+						Draw.Text(this, BE_TEXT_ID, newBEText, 2, beTextOffset);
 					}
 					else
 					{
 						beText.DisplayText = newBEText;
-						beText.Anchor.Price = BEtextOffset;
+						beText.Anchor.Price = beTextOffset;
 					}
 				}
 			}
@@ -543,21 +543,21 @@ namespace NinjaTrader.NinjaScript.Strategies
 
 				    if (EnableTrail)  // Only update target line and text if trailing is enabled
 				    {
-				        double pointValue = Math.Abs(tpPrice - currentPrice);
-				        string newTargetText = isTrailing ? $"Next Trail | {pointValue:0.00} points" : $"Begin Trail | {pointValue:0.00} points";
-				        double TParetextOffset = isLong ? 
+				        double pointDistance = Math.Abs(tpPrice - currentPrice);
+				        string newTargetText = isTrailing ? $"Next Trail | {pointDistance:0.00} points" : $"Begin Trail | {pointDistance:0.00} points";
+				        double targetTextOffset = isLong ? 
 				            tpPrice + TickSize * 2 : 
 				            tpPrice - TickSize * 2;
 
 				        var targetText = DrawObjects[TARGET_TEXT_ID] as Text;
 				        if (targetText == null)
 				        {
-				            Draw.Text(this, TARGET_TEXT_ID, newTargetText, 2, TParetextOffset);
+				            Draw.Text(this, TARGET_TEXT_ID, newTargetText, 2, targetTextOffset);
 				        }
 				        else
 				        {
 				            targetText.DisplayText = newTargetText;
-				            targetText.Anchor.Price = TParetextOffset;
+				            targetText.Anchor.Price = targetTextOffset;
 				        }
 				    }
 				}
@@ -641,11 +641,11 @@ namespace NinjaTrader.NinjaScript.Strategies
 		                    tp2Line.EndAnchor.Price = tp2Price;
 		                }
 
-		                int remainingAfterTP2 = tp1Hit ? 
+		                int remainingAfterTP1 = tp1Hit ? 
 		                    Position.Quantity : 
 		                    Position.Quantity - TP1Contracts;
 
-		                string tp2Text = $"TP2 ({remainingAfterTP2})";
+		                string tp2Text = $"TP2 ({remainingAfterTP1})";
 		                double tp2TextOffset = isLong ? tp2Price + TickSize * 2 : tp2Price - TickSize * 2;
 		                Draw.Text(this, TP2_TEXT_ID, true, tp2Text, Bars.GetTime(CurrentBar), 
 		                    tp2TextOffset, 0, Brushes.Orange, new SimpleFont("Arial", 12), 
@@ -742,8 +742,8 @@ namespace NinjaTrader.NinjaScript.Strategies
 			    beLinePrice = beLine.StartAnchor.Price;
 			}
 
-			double pointValue = Math.Abs(beLinePrice - Close[0]);
-			string newText = $"Move SL to BE | {pointValue:0.00} points";
+			double pointDistance = Math.Abs(beLinePrice - Close[0]);
+			string newText = $"Move SL to BE | {pointDistance:0.00} points";
 			double textOffset = isLong ? 
 			    beLinePrice + TickSize * 2 : 
 			    beLinePrice - TickSize * 2;
