@@ -262,11 +262,11 @@ public PriceWeighting()
 }
 private void ApplyDailyLossRiskLimit()
 {
-double buyingPower = base.Account.Get(AccountItem.BuyingPower, Currency.UsDollar);
-double lossLimit = buyingPower * (DailyLossPercent / 100.0) + base.Account.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar);
+double buyingPower = Account.Get(AccountItem.BuyingPower, Currency.UsDollar);
+double lossLimit = buyingPower * (DailyLossPercent / 100.0) + Account.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar);
 bool exceedsLimit = buyingPower * (RiskPercent / 100.0) > lossLimit;
 StackPanel parent = riskInput.Parent as StackPanel;
-TextBlock riskLabel = ((parent != null) ? parent.Children.OfType<TextBlock>().FirstOrDefault((TextBlock x) => x.Text == "Risk %") : null);
+TextBlock riskLabel = ((parent != null) ? parent.Children.OfType<TextBlock>().FirstOrDefault(x => x.Text == "Risk %") : null);
 if (exceedsLimit)
 {
 riskInput.Foreground = BearColor;
@@ -339,11 +339,9 @@ ChartControl.Dispatcher.InvokeAsync(() =>
 private void OnPositionDecrementButtonClick(object sender, RoutedEventArgs e)
 {
 if (Position.MarketPosition == MarketPosition.Flat || Position.Quantity < Contracts) return;
-bool? isChecked = tp1EnabledCheckbox.IsChecked;
-if (isChecked != null && (isChecked == true && !tp1Hit))
+if (tp1EnabledCheckbox.IsChecked == true && !tp1Hit)
 {
-isChecked = tp2EnabledCheckbox.IsChecked;
-if (isChecked != null && (isChecked == true))
+if (tp2EnabledCheckbox.IsChecked == true)
 {
 int remainingAfterTP1 = Position.Quantity - Contracts - TP1Contracts;
 if (remainingAfterTP1 > 0)
@@ -372,7 +370,7 @@ private void OnPositionIncrementButtonClick(object sender, RoutedEventArgs e)
 if (Position.MarketPosition == MarketPosition.Flat) return;
 int quantity = Position.Quantity;
 if (quantity + Contracts > EntriesPerDirection) return;
-slDistance *= (double)quantity / (double)(quantity + Contracts);
+slDistance *= (double)quantity / (quantity + Contracts);
 if (Position.MarketPosition == MarketPosition.Long)
 {
 EnterLong(Contracts, "Entry+" + quantity);
@@ -386,7 +384,6 @@ private void DrawEndTimeLine()
     {
         if (EndTime == DateTime.MinValue) return;
 
-        var estZone = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
         var utcNow = DateTime.UtcNow;
         var estNow = TimeZoneInfo.ConvertTimeFromUtc(utcNow, estZone);
 

@@ -497,7 +497,7 @@ namespace NinjaTrader.NinjaScript.Strategies
         {
             if (DailyLossPercent <= 0 || riskInput == null) return;
 
-            ChartControl.Dispatcher.InvokeAsync(new Action(ApplyDailyLossRiskLimit));
+            ChartControl.Dispatcher.InvokeAsync(ApplyDailyLossRiskLimit);
         }
 
         private void OnResetButtonClick(object sender, RoutedEventArgs e)

@@ -548,13 +548,11 @@ namespace NinjaTrader.NinjaScript.Strategies
                 if (Instrument != null && floatingPanel != null)
                 {
                     var position = floatingPanel.GetPosition();
-                    double left = position.Item1;
-                    double top = position.Item2;
 
                     var stateToSave = new Dictionary<string, string>
                     {
-                        { "PanelLeft", left.ToString() },
-                        { "PanelTop", top.ToString() }
+                        { "PanelLeft", position.left.ToString() },
+                        { "PanelTop", position.top.ToString() }
                     };
 
                     statePersistence.SaveState(Instrument.FullName, stateToSave);
