@@ -77,7 +77,7 @@ private void CreateUI()
         floatingPanel.SetPosition(restoredLeft, restoredTop);
         
         // Set panel colors
-        floatingPanel.Title = "Price Weighting | 1.0.3.8";
+        floatingPanel.Title = "Price Weighting | " + PW_VERSION;
         floatingPanel.TitleBackground = Brushes.CornflowerBlue;
         floatingPanel.TitleForeground = Brushes.White;
 

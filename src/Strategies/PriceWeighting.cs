@@ -350,7 +350,7 @@ namespace NinjaTrader.NinjaScript.Strategies
             if (State == State.SetDefaults)
             {
                 // Version: 1.0.3.8 - Position management strategy with RR-based stop movement
-                Description = @"Version 1.0.3.8: Position management strategy with RR-based stop movement";
+                Description = "Version " + PW_VERSION + ": Position management strategy with RR-based stop movement";
                 Name = "Price Weighting";
                 Calculate = Calculate.OnBarClose;
                 IsOverlay = true;
