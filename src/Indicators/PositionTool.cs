@@ -749,17 +749,17 @@ namespace NinjaTrader.NinjaScript.Indicators {
                     return;
 
                 // Top and bottom of both rectangles after the move
-                double oldSlEntry = Math.Max(newSlState.StartPrice, newSlState.EndPrice);
-                double oldSlPrice = Math.Min(newSlState.StartPrice, newSlState.EndPrice);
+                double slHigh = Math.Max(newSlState.StartPrice, newSlState.EndPrice);
+                double slLow = Math.Min(newSlState.StartPrice, newSlState.EndPrice);
 
-                double oldTpEntry = Math.Max(newTpState.StartPrice, newTpState.EndPrice);
-                double oldTpPrice = Math.Min(newTpState.StartPrice, newTpState.EndPrice);
+                double tpHigh = Math.Max(newTpState.StartPrice, newTpState.EndPrice);
+                double tpLow = Math.Min(newTpState.StartPrice, newTpState.EndPrice);
 
-                double currentSlEntry = wasBuySetup ? Math.Max(slState.StartPrice, slState.EndPrice) : Math.Min(slState.StartPrice, slState.EndPrice);
-                double currentSlPrice = wasBuySetup ? Math.Min(slState.StartPrice, slState.EndPrice) : Math.Max(slState.StartPrice, slState.EndPrice);
+                double oldSlEntry = wasBuySetup ? Math.Max(slState.StartPrice, slState.EndPrice) : Math.Min(slState.StartPrice, slState.EndPrice);
+                double oldSlPrice = wasBuySetup ? Math.Min(slState.StartPrice, slState.EndPrice) : Math.Max(slState.StartPrice, slState.EndPrice);
 
-                double currentTpEntry = currentSlEntry;
-                double currentTpPrice = wasBuySetup ? Math.Max(tpState.StartPrice, tpState.EndPrice) : Math.Min(tpState.StartPrice, tpState.EndPrice);
+                double oldTpEntry = oldSlEntry;
+                double oldTpPrice = wasBuySetup ? Math.Max(tpState.StartPrice, tpState.EndPrice) : Math.Min(tpState.StartPrice, tpState.EndPrice);
 
                 bool isBuySetup = wasBuySetup;
                 if (slChange.PriceChanged && slChange.CrossedEntry || tpChange.PriceChanged && tpChange.CrossedEntry) {
@@ -771,14 +771,14 @@ namespace NinjaTrader.NinjaScript.Indicators {
                 // Process based on operation type
                 if (slChange.IsWholeRectMove || tpChange.IsWholeRectMove) {
                     // Calculate height and preserve it for whole move
-                    double slHeight = Math.Abs(currentSlPrice - currentSlEntry);
-                    double tpHeight = Math.Abs(currentTpPrice - currentTpEntry);
+                    double slHeight = Math.Abs(oldSlPrice - oldSlEntry);
+                    double tpHeight = Math.Abs(oldTpPrice - oldTpEntry);
                     
                     // The rectangle that moved should keep its height
                     if (slChange.IsWholeRectMove) {
                         // SL-Rect moved
-                        double newSlEntry = wasBuySetup ? oldSlEntry : oldSlPrice;
-                        double newSlPrice = wasBuySetup ? oldSlPrice : oldSlEntry;
+                        double newSlEntry = wasBuySetup ? slHigh : slLow;
+                        double newSlPrice = wasBuySetup ? slLow : slHigh;
                         double newTpEntry = newSlEntry;
                         double newTpPrice = wasBuySetup ? newSlEntry + tpHeight : newSlEntry - tpHeight;
                         
@@ -786,8 +786,8 @@ namespace NinjaTrader.NinjaScript.Indicators {
                         tpPrices = new RectPrices { Entry = newTpEntry, Price = newTpPrice };
                     } else {
                         // TP-Rect moved
-                        double newTpEntry = wasBuySetup ? oldTpPrice : oldTpEntry;
-                        double newTpPrice = wasBuySetup ? oldTpEntry : oldTpPrice;
+                        double newTpEntry = wasBuySetup ? tpLow : tpHigh;
+                        double newTpPrice = wasBuySetup ? tpHigh : tpLow;
                         double newSlEntry = newTpEntry;
                         double newSlPrice = wasBuySetup ? newTpEntry - slHeight : newTpEntry + slHeight;
                         
@@ -799,22 +799,22 @@ namespace NinjaTrader.NinjaScript.Indicators {
                     // For crossing entry, we maintain the height of the rectangle that crossed
                     if (slChange.CrossedEntry) {
                         // SL-Rect crossed entry line
-                        double newSlEntry = isBuySetup ? oldSlEntry : oldSlPrice;
-                        double newSlPrice = isBuySetup ? oldSlPrice : oldSlEntry;
+                        double newSlEntry = isBuySetup ? slHigh : slLow;
+                        double newSlPrice = isBuySetup ? slLow : slHigh;
                         
                         double newTpEntry = newSlEntry;
-                        double tpHeight = Math.Abs(currentTpPrice - currentTpEntry);
+                        double tpHeight = Math.Abs(oldTpPrice - oldTpEntry);
                         double newTpPrice = isBuySetup ? newSlEntry + tpHeight : newSlEntry - tpHeight;
                         
                         slPrices = new RectPrices { Entry = newSlEntry, Price = newSlPrice };
                         tpPrices = new RectPrices { Entry = newTpEntry, Price = newTpPrice };
                     } else {
                         // TP-Rect crossed entry line
-                        double newTpEntry = isBuySetup ? oldTpPrice : oldTpEntry;
-                        double newTpPrice = isBuySetup ? oldTpEntry : oldTpPrice;
+                        double newTpEntry = isBuySetup ? tpLow : tpHigh;
+                        double newTpPrice = isBuySetup ? tpHigh : tpLow;
                         
                         double newSlEntry = newTpEntry;
-                        double slHeight = Math.Abs(currentSlPrice - currentSlEntry);
+                        double slHeight = Math.Abs(oldSlPrice - oldSlEntry);
                         double newSlPrice = isBuySetup ? newTpEntry - slHeight : newTpEntry + slHeight;
                         
                         slPrices = new RectPrices { Entry = newSlEntry, Price = newSlPrice };
@@ -823,22 +823,22 @@ namespace NinjaTrader.NinjaScript.Indicators {
                 }
                 else {
                     // Standard edge resize - use the core calculation
-                    double newSlEntry = isBuySetup ? oldSlEntry : oldSlPrice;
-                    double newSlPrice = isBuySetup ? oldSlPrice : oldSlEntry;
-                    double newTpEntry = isBuySetup ? oldTpPrice : oldTpEntry;
-                    double newTpPrice = isBuySetup ? oldTpEntry : oldTpPrice;
+                    double newSlEntry = isBuySetup ? slHigh : slLow;
+                    double newSlPrice = isBuySetup ? slLow : slHigh;
+                    double newTpEntry = isBuySetup ? tpLow : tpHigh;
+                    double newTpPrice = isBuySetup ? tpHigh : tpLow;
                     
                     // Calculate each rectangle separately
                     slPrices = positionState.CalculateUpdatedPrices(
                         wasBuySetup, true, slChange, tpChange,
-                        currentSlEntry, currentSlPrice, 
-                        currentTpEntry, currentTpPrice,
+                        oldSlEntry, oldSlPrice, 
+                        oldTpEntry, oldTpPrice,
                         newSlEntry, newSlPrice, newTpEntry, newTpPrice);
                         
                     tpPrices = positionState.CalculateUpdatedPrices(
                         wasBuySetup, false, slChange, tpChange,
-                        currentSlEntry, currentSlPrice, 
-                        currentTpEntry, currentTpPrice,
+                        oldSlEntry, oldSlPrice, 
+                        oldTpEntry, oldTpPrice,
                         newSlEntry, newSlPrice, newTpEntry, newTpPrice);
                 }
                 
