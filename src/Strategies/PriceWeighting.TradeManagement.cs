@@ -821,10 +821,9 @@ namespace NinjaTrader.NinjaScript.Strategies
 		            if ((isLong && currentPrice >= linePrice) || 
 		                (!isLong && currentPrice <= linePrice))
 		            {
-		            	double priceWeightTrail = isLong ? 
+		            	targetStopPrice = isLong ? 
 							Math.Min(Low[0], Low[1]) :
-							Math.Max(High[0], High[1]);
-		                targetStopPrice = priceWeightTrail;  // Initial stop at current candle
+							Math.Max(High[0], High[1]);  // Initial stop at current candle
 		                previousTargetPrice = linePrice;  // Store as previous for next calculation
 		                RemoveDrawObject(TARGET_LINE_ID);
 		                RemoveDrawObject(TARGET_TEXT_ID);
