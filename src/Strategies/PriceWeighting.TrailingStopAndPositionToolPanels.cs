@@ -269,14 +269,19 @@ namespace NinjaTrader.NinjaScript.Strategies
 				key != System.Windows.Input.Key.Home && key != System.Windows.Input.Key.End)
 				return;
 
+			// While extending a selection the caret is the end away from the stored anchor
+			int caret = isShiftPressed && tb.SelectionLength > 0 && tb.Tag != null && (int)tb.Tag == tb.SelectionStart
+				? tb.SelectionStart + tb.SelectionLength
+				: tb.SelectionStart;
+
 			int newPosition;
-			if (key == System.Windows.Input.Key.Left && tb.SelectionStart > 0)
+			if (key == System.Windows.Input.Key.Left && caret > 0)
 			{
-				newPosition = tb.SelectionStart - 1;
+				newPosition = caret - 1;
 			}
-			else if (key == System.Windows.Input.Key.Right && tb.SelectionStart < tb.Text.Length)
+			else if (key == System.Windows.Input.Key.Right && caret < tb.Text.Length)
 			{
-				newPosition = tb.SelectionStart + 1;
+				newPosition = caret + 1;
 			}
 			else if (key == System.Windows.Input.Key.Home)
 			{
