@@ -82,11 +82,8 @@ public Brush TitleForeground
                 // Create main container
                 contentPanel = new StackPanel();
 
-                // Create title bar with draggable area and minimize button
-                StackPanel titleBarPanel = new StackPanel
-                {
-                    Orientation = Orientation.Horizontal
-                };
+                // Create title bar with draggable area and minimize button; the button, its last child, fills the rest of the bar and sits at its right edge
+                DockPanel titleBarPanel = new DockPanel();
 
                 titleBlock = new TextBlock
                 {
