@@ -244,8 +244,8 @@ namespace NinjaTrader.NinjaScript.Strategies
 				string text = new string(tb.Text.Where(c => char.IsDigit(c) || c == '.').ToArray());
 				if (text.Count(c => c == '.') > 1)
 				{
-					int lastDot = text.IndexOf('.');
-					text = text.Remove(lastDot + 1).Replace(".", "") + ".";
+					int firstDot = text.IndexOf('.');
+					text = text.Remove(firstDot + 1) + text.Substring(firstDot + 1).Replace(".", "");
 				}
 				if (text != tb.Text)
 				{
