@@ -112,7 +112,7 @@ namespace NinjaTrader.NinjaScript.Strategies
 			{
 				// New position opened
 				entryPrice = position.AveragePrice;
-				originalContracts = position.Quantity;
+				originalContracts = Math.Max(originalContracts, position.Quantity);  // A partial exit keeps the size the position reached
 				if (ptAvailable && ptDisplayEnabled && !ptShowingClosedPosition)
 				{
 					ptool.FixedContracts = position.Quantity;
