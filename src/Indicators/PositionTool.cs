@@ -238,7 +238,7 @@ namespace NinjaTrader.NinjaScript.Indicators {
                 }
             }
             else if (State == State.Historical) {
-                if (!isExternallyControlled) {
+                if (!isExternallyControlled && ChartControl != null) {
                     // Register for mouse events
                     ChartControl.MouseUp += OnChartMouseUp;
                     ChartControl.MouseDown += OnChartMouseDown;
