@@ -863,6 +863,8 @@ namespace NinjaTrader.NinjaScript.Indicators {
                 // Update tracking state
                 slState.StartTime = newStartTime;
                 slState.EndTime = newEndTime;
+                tpState.StartTime = newStartTime;
+                tpState.EndTime = newEndTime;
 
                 // Update the visual state
                 UpdateDrawings(newStartTime, newEndTime, slPrices.Entry, slPrices.Price, tpPrices.Entry, tpPrices.Price, isBuySetup);
