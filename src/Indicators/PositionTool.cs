@@ -195,7 +195,7 @@ namespace NinjaTrader.NinjaScript.Indicators {
                     objectsCreated = false;
                     
                     // Load persisted state
-                    Dictionary<string, string> state = statePersistence.LoadState(Instrument.FullName);
+                    Dictionary<string, string> state = statePersistence.LoadState(GetPrefixedId(Instrument.FullName));
                     if (state.Count > 0) {
                         try {
                             // Store the loaded values
@@ -271,7 +271,7 @@ namespace NinjaTrader.NinjaScript.Indicators {
                             { "width", width.ToString() }  // Save the pixel width
                         };
                         
-                        statePersistence.SaveState(Instrument.FullName, state);
+                        statePersistence.SaveState(GetPrefixedId(Instrument.FullName), state);
                     }
 
                     // Unregister from chart mouse events
